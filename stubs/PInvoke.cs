@@ -79,7 +79,14 @@ namespace Torritix.GalveVex.Common.Utilities.UserSession
         /// <summary>
         /// A handle that stands for the token of the user logged on to the session
         /// </summary>
-        public static IntPtr GetTokenFromSession(uint sessionId, bool elevated) => (IntPtr)sessionId;
+        /// <exception cref="Win32Exception">no user is logged on to the session</exception>
+        public static IntPtr GetTokenFromSession(uint sessionId, bool elevated) =>
+            IsUserLoggedOn ? (IntPtr)sessionId : throw new Win32Exception(1008, "no user is logged on to the session");
+
+        /// <summary>
+        /// Whether a user is logged on to the console session, set by the host's side
+        /// </summary>
+        public static bool IsUserLoggedOn { get; set; } = true;
 
         public static (IntPtr token, PInvoke.SECURITY_ATTRIBUTES sa) DuplicateToken(IntPtr token)
         {

@@ -33,6 +33,7 @@ namespace Torritix.GalveVex.Plugins.UserProcessProxy.Tests
             _agent.Plugins.Add(_notifications);
             _proxy = new UserProcessProxy(_agent);
             PInvoke.Kernel32.ActiveConsoleSessionId = 1;
+            UserImpersonator.IsUserLoggedOn = true;
         }
 
         public void Dispose() => Console.SetOut(_console);
@@ -84,6 +85,11 @@ namespace Torritix.GalveVex.Plugins.UserProcessProxy.Tests
             Assert.Equal(new ItemId("load"), command.ItemId);
             Assert.Equal(UserSessionAttribute.UserIdentity.User, command.ExecutionIdentity);
             Assert.IsType<Item>(Assert.Single(items));
+
+            // an answer that comes before the command is handed on is kept too
+            var quick = new UserProcessProxy(_agent);
+            quick.HostCommandRequested += (_, command) => quick.PushCollectionItemsAsync(command.RequestId, [new Item()]).Wait();
+            Assert.IsType<Item>(Assert.Single(quick.CollectData(new DatatypeId("cpu"), new ItemId("load"), UserSessionAttribute.UserIdentity.User, CancellationToken.None)));
         }
 
         [Fact]
@@ -147,14 +153,18 @@ namespace Torritix.GalveVex.Plugins.UserProcessProxy.Tests
         }
 
         [Fact]
-        public void Start_WithoutConsoleSession_RetriesLater()
+        public void Start_WithoutConsoleSessionOrItsUser_RetriesLater()
         {
             PInvoke.Kernel32.ActiveConsoleSessionId = PInvoke.Kernel32.NoConsoleSessionId;
 
             _proxy.OnStartPlugin();
+            PInvoke.Kernel32.ActiveConsoleSessionId = 1;
+            UserImpersonator.IsUserLoggedOn = false;
+            new UserProcessProxy(_agent).OnStartPlugin();
 
             Assert.Contains("No active console is present", Log);
-            Assert.Contains("will retry to start it 15s later", Log);
+            Assert.Contains("no user is logged on to the session", Log);
+            Assert.Equal(2, Regex.Matches(Log, "will retry to start it 15s later").Count);
             Assert.DoesNotContain("user process is created", Log);
         }
 
@@ -199,13 +209,23 @@ namespace Torritix.GalveVex.Plugins.UserProcessProxy.Tests
         }
 
         [Fact]
-        public void Stop_SendsStopProcessCommand()
+        public async Task Stop_SendsStopProcessCommand_AndUserProcessIsNotRestarted()
         {
             _proxy.HostCommandRequested += (_, command) => _commands.Add(command);
+            _proxy.OnStartPlugin();
+            await _proxy.PushHeartbeatAsync();
 
             _proxy.OnStopPlugin();
+            ChangeSession(SessionChangeEventType.WTS_SESSION_LOGON, 2);
+            await Task.Delay(500);
 
             Assert.IsType<StopProcessCommand>(Assert.Single(_commands));
+            Assert.False(_proxy.IsFunctional);
+            Assert.Single(Regex.Matches(Log, "Creating user process"));
+
+            // with no agent to hand the command on, the stop is logged
+            new UserProcessProxy(_agent).OnStopPlugin();
+            Assert.Contains("failed to send command to stop user process", Log);
         }
     }
 }

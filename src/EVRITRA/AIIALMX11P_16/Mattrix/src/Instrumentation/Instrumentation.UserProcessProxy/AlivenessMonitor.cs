@@ -18,6 +18,7 @@ namespace Torritix.GalveVex.Plugins.UserProcessProxy
         private IDtpLog _log;
         private StartTargetDelegate _startTarget;
         private bool _forceRestart = false;
+        private bool _isStopped = false;
         private string _targetName;
 
         public AlivenessMonitor(string targetName, StartTargetDelegate startTarget, IDtpLog log)
@@ -67,6 +68,16 @@ namespace Torritix.GalveVex.Plugins.UserProcessProxy
             Signal();
         }
 
+        /// <summary>
+        /// stop monitoring the target for good: it is not restarted any more
+        /// </summary>
+        public void Stop()
+        {
+            _isStopped = true;
+            Died();
+            Signal();
+        }
+
         public void Died()
         {
             _isAlive = false;
@@ -87,7 +98,12 @@ namespace Torritix.GalveVex.Plugins.UserProcessProxy
                     return;
                 }
             }
-            while (!_forceRestart);
+            while (!_forceRestart && !_isStopped);
+
+            if (_isStopped)
+            {
+                return;
+            }
 
             _log.Info($"{nameof(AlivenessMonitor)}: force {_targetName} to restart");
             _isAlive = false;
@@ -97,7 +113,7 @@ namespace Torritix.GalveVex.Plugins.UserProcessProxy
         private async Task StartTargetAndMonitor()
         {
             var retryInterval = TimeSpan.MaxValue;
-            while(true)
+            while(!_isStopped)
             {
                 var success = false;
                 try

@@ -47,16 +47,6 @@ namespace Torritix.GalveVex.Plugins.UserProcessProxy
             cmdRequest.RequestId = Guid.NewGuid();
             _log.Info($"{nameof(HostCommander)}: proceed command '{cmdRequest.Name}', request id: {cmdRequest.RequestId}");
 
-            if (!_commandSender(cmdRequest))
-            {
-                throw new InvalidOperationException("unable to send out command");
-            }
-
-            if (!cmdRequest.IsResponseRequired)
-            {
-                return null;
-            }
-
             // If respond != null && respond.DueTime > DateTime.Now, PutResponse() should be able to find this outstanding command
             var dueTime = DateTime.Now + waitTime;
             var response = new Response() { DueTime = dueTime };
@@ -67,6 +57,16 @@ namespace Torritix.GalveVex.Plugins.UserProcessProxy
 
             try
             {
+                if (!_commandSender(cmdRequest))
+                {
+                    throw new InvalidOperationException("unable to send out command");
+                }
+
+                if (!cmdRequest.IsResponseRequired)
+                {
+                    return null;
+                }
+
                 if (response.Sync.Wait(waitTime, ct))
                 {
                     _log.Trace($"{nameof(HostCommander)}: command request '{cmdRequest.RequestId}' got response before timeout");

@@ -107,6 +107,8 @@ namespace Torritix.GalveVex.Plugins.UserProcessProxy
                 return false;
             }
 
+            // the session's user may not be logged on yet: a failure to get its token is retried
+            retryInterval = QueryActiveSessionRetryInterval;
             var (token, sa) = UserImpersonator.DuplicateToken(UserImpersonator.GetTokenFromSession(_activeSessionId.Value, true));
 
             var sa2 = sa;
@@ -223,7 +225,15 @@ namespace Torritix.GalveVex.Plugins.UserProcessProxy
 
         public void OnStopPlugin()
         {
-            _commander.ProceedCommand(new StopProcessCommand());
+            _monitor.Stop();
+            try
+            {
+                _commander.ProceedCommand(new StopProcessCommand());
+            }
+            catch (Exception ex)
+            {
+                _log.Error(ex, "failed to send command to stop user process");
+            }
         }
 
         private async Task TellMonitorUserProcessIsAlive()
