@@ -83,7 +83,7 @@ namespace Torritix.GalveVex.Plugins.UserProcessProxy
             if (!_activeSessionId.HasValue)
             {
                 var id = PInvoke.Kernel32.WTSGetActiveConsoleSessionId();
-                if (id == InvalidSesionId)
+                if (id == InvalidSessionId)
                 {
                     _log.Error("No active console is present");
                     retryInterval = QueryActiveSessionRetryInterval;
@@ -340,7 +340,7 @@ namespace Torritix.GalveVex.Plugins.UserProcessProxy
 
         public bool IsFunctional => _monitor.IsAlive;
 
-        private const uint InvalidSesionId = uint.MaxValue;
+        private const uint InvalidSessionId = uint.MaxValue;
 
         private uint? _activeSessionId;
     }
