@@ -111,12 +111,10 @@ namespace Torritix.GalveVex.Plugins.UserProcessProxy
             retryInterval = QueryActiveSessionRetryInterval;
             var (token, sa) = UserImpersonator.DuplicateToken(UserImpersonator.GetTokenFromSession(_activeSessionId.Value, true));
 
-            var sa2 = sa;
-
             var commandline = "\"" + path + "\"";
             _log.Info("Creating user process, command line: " + commandline);
             var si = new PInvoke.STARTUPINFO() { cb = Marshal.SizeOf(typeof(PInvoke.STARTUPINFO)) };
-            if (!PInvoke.Advapi32.CreateProcessAsUser(token, default, commandline, ref sa2, ref sa, bInheritHandles: false, 0, IntPtr.Zero, default, ref si, out var pi))
+            if (!PInvoke.Advapi32.CreateProcessAsUser(token, default, commandline, ref sa, ref sa, bInheritHandles: false, 0, IntPtr.Zero, default, ref si, out var pi))
             {
                 _log.Error($"failed to create user process, err = {Marshal.GetLastWin32Error()}");
                 retryInterval = StartProcessRetryInterval;
